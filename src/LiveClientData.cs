@@ -75,13 +75,13 @@ public static class LiveClientData
                         Deaths: GetInt(scores, "deaths"),
                         Assists: GetInt(scores, "assists"),
                         CreepScore: GetInt(scores, "creepScore"),
-                        Items: items,
+                        ItemsBySlot: items,
                         WardScore: GetDouble(scores, "wardScore"),
                         Level: player.TryGetProperty("level", out var lvl) && lvl.TryGetInt32(out var l) ? l : 0,
                         Position: player.TryGetProperty("position", out var pos) ? pos.GetString() ?? "" : "",
-                        SummonerSpell1: GetNestedName(spells, "summonerSpellOne"),
-                        SummonerSpell2: GetNestedName(spells, "summonerSpellTwo"),
-                        KeystoneRune: GetNestedName(runes, "keystone")));
+                        SummonerSpellOne: GetNestedName(spells, "summonerSpellOne"),
+                        SummonerSpellTwo: GetNestedName(spells, "summonerSpellTwo"),
+                        Keystone: GetNestedName(runes, "keystone")));
                 }
             }
 
@@ -101,8 +101,8 @@ public static class LiveClientData
                         foreach (var name in a.EnumerateArray())
                             if (name.GetString() is { } s) assisters.Add(s);
                     events.Add(new LiveEvent(
-                        Name: e.TryGetProperty("EventName", out var en) ? en.GetString() ?? "" : "",
-                        Time: e.TryGetProperty("EventTime", out var et) && et.TryGetDouble(out var t) ? t : 0,
+                        EventName: e.TryGetProperty("EventName", out var en) ? en.GetString() ?? "" : "",
+                        EventTime: e.TryGetProperty("EventTime", out var et) && et.TryGetDouble(out var t) ? t : 0,
                         KillerName: e.TryGetProperty("KillerName", out var kn) ? kn.GetString() : null,
                         VictimName: e.TryGetProperty("VictimName", out var vn) ? vn.GetString() : null,
                         Assisters: assisters));

@@ -34,6 +34,9 @@ public static class Packaged
     /// <summary>The Store id for this build.</summary>
     public const string StoreAppId = "BelneLio";
 
+    /// <summary>The app's user model id, which <c>shell:AppsFolder\</c> starts.</summary>
+    public const string TileId = StoreFamilyName + "!" + StoreAppId;
+
     /// <summary>
     /// Win32 ERROR_INSUFFICIENT_BUFFER, the status of a size query made with no buffer.
     /// </summary>

@@ -10,7 +10,7 @@ internal class Program
         // A standalone copy hands over to the Store package when that package is installed for this user.
         if (!Packaged.IsPackaged && Packaged.IsStorePackageInstalled())
         {
-            Logger.Log("the Store package (" + Packaged.Identity + ") is installed for " +
+            Logger.Log("the Store package (" + Packaged.StoreFamilyName + ") is installed for " +
                        "this user - handing over to it and exiting");
             AutoStart.Unregister();
             try

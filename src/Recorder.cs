@@ -71,8 +71,8 @@ public sealed class Recorder
         // pre-filter rides this same chain rather than a second process.
         // Even-dimension crop and height cap: NVENC rejects odd sizes.
         var videoFilter = $"crop=trunc(iw/2)*2:trunc(ih/2)*2,scale=-2:min({maxHeight}\\,ih)";
-        if (source.PreFilter is not null)
-            videoFilter = source.PreFilter + "," + videoFilter;
+        if (source.VideoFilter is not null)
+            videoFilter = source.VideoFilter + "," + videoFilter;
         psi.ArgumentList.Add("-vf");
         psi.ArgumentList.Add(videoFilter);
         psi.ArgumentList.Add("-fps_mode");

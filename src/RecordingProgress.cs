@@ -45,8 +45,7 @@ public sealed record RecordingProgress(
 {
     /// <summary>
     /// The resolved match tracker's state, for the part engine after a restart.
-    /// Pause state is not persisted: a restored capture starts unpaused.
     /// </summary>
     public LiveCapture ToLiveCapture() => new(Snapshot, EventEpochUtc, EpochSamples,
-        EpochSlackSec, LevelReachedUtc, PauseActive: false);
+        EpochSlackSec, LevelReachedUtc);
 }

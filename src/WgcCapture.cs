@@ -383,7 +383,7 @@ public sealed class WgcCapture : IDisposable
             }
 
             using IDirect3DSurface surface = frame.Surface;
-            IDirect3DDxgiInterfaceAccess access = surface.As<IDirect3DDxgiInterfaceAccess>();
+            IDirect3DDxgiInterfaceAccess access = WinRT.CastExtensions.As<IDirect3DDxgiInterfaceAccess>(surface);
             try
             {
                 using var texture = new ID3D11Texture2D(

@@ -1,0 +1,9 @@
+namespace BelneLio;
+
+/// <summary>AUDCLNT_BUFFERFLAGS_*: Silent marks a packet whose data should be read as silence.</summary>
+[Flags]
+public enum AudioClientBufferFlags : uint
+{
+    None = 0,
+    Silent = 0x2,
+}
