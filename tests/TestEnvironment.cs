@@ -14,5 +14,7 @@ internal static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME",
             Directory.CreateTempSubdirectory("belnelio-appdata-").FullName);
+        // Uploads go nowhere unless a test starts the upload server stand-in.
+        Environment.SetEnvironmentVariable("SUPABASE_FUNCTION_URL", "");
     }
 }
