@@ -21,11 +21,11 @@ public static class DiskSpace
 
             // The drive whose root is the longest prefix of the folder holds it; on Linux that is
             // the innermost mount.
-            string folder = Path.TrimEndingDirectorySeparator(existing) + Path.DirectorySeparatorChar;
+            static string Folder(string path) =>
+                Path.EndsInDirectorySeparator(path) ? path : path + Path.DirectorySeparatorChar;
+            string folder = Folder(existing);
             DriveInfo? drive = DriveInfo.GetDrives()
-                .Where(d => d.IsReady && folder.StartsWith(
-                    Path.TrimEndingDirectorySeparator(d.RootDirectory.FullName) + Path.DirectorySeparatorChar,
-                    StringComparison.OrdinalIgnoreCase))
+                .Where(d => d.IsReady && folder.StartsWith(Folder(d.RootDirectory.FullName), StringComparison.OrdinalIgnoreCase))
                 .MaxBy(d => d.RootDirectory.FullName.Length);
             return drive?.AvailableFreeSpace;
         }
