@@ -35,6 +35,7 @@ public static class Encoder
     {
         string q = cq.ToString();
         var args = codec.Contains("nvenc", StringComparison.Ordinal)
+            // -b:v 0 leaves the rate to -cq under the ceiling instead of nvenc's default average.
             ? new List<string> { "-rc", "vbr", "-cq", q, "-b:v", "0" }
             : codec.Contains("amf", StringComparison.Ordinal)
                 ? new List<string> { "-rc", "qvbr", "-qvbr_quality_level", q }

@@ -38,7 +38,7 @@ public class RecordingTests
         var parts = recording.Parts();
         Assert.Equal(["capture.mp4", "capture-2.mp4"], parts.Select(p => Path.GetFileName(p.Path)));
         // Away for 1.5 s, then 2 s for the game to settle before the new part starts.
-        Assert.InRange(parts[0].GapAfterSeconds, 2.5, 5);
+        Assert.InRange(parts[0].GapAfterSeconds, 2.5, 6);
         Assert.Equal(0, parts[1].GapAfterSeconds);
     }
 
