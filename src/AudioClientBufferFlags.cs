@@ -4,6 +4,5 @@ namespace BelneLio;
 [Flags]
 public enum AudioClientBufferFlags : uint
 {
-    None = 0,
     Silent = 0x2,
 }

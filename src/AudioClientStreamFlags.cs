@@ -4,6 +4,5 @@ namespace BelneLio;
 [Flags]
 public enum AudioClientStreamFlags : uint
 {
-    None = 0,
     Loopback = 0x20000,
 }
