@@ -92,24 +92,33 @@ public sealed class GpuScaler : IDisposable
         _outputWidth = outputWidth;
         _outputHeight = outputHeight;
 
-        // The RenderTarget bind flag is needed only so the uncopied strip can be cleared with
-        // ClearRenderTargetView.
-        _source = device.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm,
-            (uint)sourceWidth, (uint)sourceHeight, 1, 1,
-            BindFlags.ShaderResource | BindFlags.RenderTarget));
-        _sourceView = device.CreateShaderResourceView(_source);
-        _sourceTarget = device.CreateRenderTargetView(_source);
+        try
+        {
+            // The RenderTarget bind flag is needed only so the uncopied strip can be cleared with
+            // ClearRenderTargetView.
+            _source = device.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm,
+                (uint)sourceWidth, (uint)sourceHeight, 1, 1,
+                BindFlags.ShaderResource | BindFlags.RenderTarget));
+            _sourceView = device.CreateShaderResourceView(_source);
+            _sourceTarget = device.CreateRenderTargetView(_source);
 
-        // Output is bound only as a render target. Readers take it as a texture, not through a
-        // shader view here.
-        Output = device.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm,
-            (uint)outputWidth, (uint)outputHeight, 1, 1,
-            BindFlags.RenderTarget));
-        _outputTarget = device.CreateRenderTargetView(Output);
+            // Output is bound only as a render target. Readers take it as a texture, not through a
+            // shader view here.
+            Output = device.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm,
+                (uint)outputWidth, (uint)outputHeight, 1, 1,
+                BindFlags.RenderTarget));
+            _outputTarget = device.CreateRenderTargetView(Output);
 
-        _vertexShader = device.CreateVertexShader(Compile("VsMain", "vs_4_0"));
-        _pixelShader = device.CreatePixelShader(Compile("PsMain", "ps_4_0"));
-        _sampler = device.CreateSamplerState(SamplerDescription.LinearClamp);
+            _vertexShader = device.CreateVertexShader(Compile("VsMain", "vs_4_0"));
+            _pixelShader = device.CreatePixelShader(Compile("PsMain", "ps_4_0"));
+            _sampler = device.CreateSamplerState(SamplerDescription.LinearClamp);
+        }
+        catch
+        {
+            // TryCreate gets no scaler to dispose, so whatever was already created is released here.
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>Scales the copyWidth x copyHeight region at (left, top) of the acquired frame
@@ -143,15 +152,16 @@ public sealed class GpuScaler : IDisposable
 
     public void Dispose()
     {
-        // Shaders, the sampler and the views are disposed before the textures they refer to.
-        _sampler.Dispose();
-        _pixelShader.Dispose();
-        _vertexShader.Dispose();
-        _outputTarget.Dispose();
-        Output.Dispose();
-        _sourceTarget.Dispose();
-        _sourceView.Dispose();
-        _source.Dispose();
+        // Shaders, the sampler and the views are disposed before the textures they refer to. A
+        // failed construction gets here too, so anything it never made is null.
+        _sampler?.Dispose();
+        _pixelShader?.Dispose();
+        _vertexShader?.Dispose();
+        _outputTarget?.Dispose();
+        Output?.Dispose();
+        _sourceTarget?.Dispose();
+        _sourceView?.Dispose();
+        _source?.Dispose();
     }
 
     #region Shader compilation

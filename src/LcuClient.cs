@@ -258,7 +258,8 @@ public static class LcuClient
 
     internal static (string Port, string Password, string Protocol)? TryGetConnection()
     {
-        var proc = Process.GetProcessesByName("LeagueClientUx").FirstOrDefault();
+        // Reading MainModule opens native handles, released with the Process when the lookup ends.
+        using var proc = Process.GetProcessesByName("LeagueClientUx").FirstOrDefault();
         if (proc is null)
             return null;
 

@@ -12,9 +12,15 @@ public static class PostProcessingQueue
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
     /// <summary>
-    /// Fully settled when nothing occupies the slot.
+    /// Passes handed to RunAsync and not yet finished, counted from the call itself, so a pass
+    /// still on its way to the slot counts too.
     /// </summary>
-    public static bool Idle => Gate.CurrentCount > 0;
+    private static int _pending;
+
+    /// <summary>
+    /// Fully settled when no pass is running or waiting.
+    /// </summary>
+    public static bool Idle => Volatile.Read(ref _pending) == 0;
 
     /// <summary>
     /// Set by a background pass, skipped while a recording is running: the tray status
@@ -30,16 +36,20 @@ public static class PostProcessingQueue
     /// (never parallel), and the caller doesn't wait for it.
     /// Parameters: the body of one pass.
     /// </summary>
-    public static Task RunAsync(Func<Task> work) => Task.Run(async () =>
+    public static Task RunAsync(Func<Task> work)
     {
-        await Gate.WaitAsync();
-        // Cancellation ends a pass quietly and any other failure is logged, so neither faults the
-        // returned task; Release in finally keeps the slot from staying taken.
-        try { await work(); }
-        catch (OperationCanceledException) { }
-        catch (Exception e) { Logger.Log($"[post] background processing crashed: {e}"); }
-        finally { Gate.Release(); }
-    });
+        Interlocked.Increment(ref _pending);
+        return Task.Run(async () =>
+        {
+            await Gate.WaitAsync();
+            // Cancellation ends a pass quietly and any other failure is logged, so neither faults the
+            // returned task; Release in finally keeps the slot from staying taken.
+            try { await work(); }
+            catch (OperationCanceledException) { }
+            catch (Exception e) { Logger.Log($"[post] background processing crashed: {e}"); }
+            finally { Gate.Release(); Interlocked.Decrement(ref _pending); }
+        });
+    }
 
     /// <summary>Wait until no recording is running.</summary>
     public static async Task WaitForRecordingToStopAsync(CancellationToken token)

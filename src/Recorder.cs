@@ -123,7 +123,7 @@ public sealed class Recorder
             if (!File.Exists(logPath)) return -1;
             // The whole log is reread each call, and the last time= match wins because ffmpeg
             // appends progress lines.
-            var matches = Regex.Matches(File.ReadAllText(logPath),
+            var matches = Regex.Matches(ReadLog(logPath),
                 @"time=(\d+):(\d{2}):(\d{2}(?:\.\d+)?)");
             if (matches.Count == 0) return -1;
             var m = matches[^1];
@@ -143,7 +143,7 @@ public sealed class Recorder
         try
         {
             if (!File.Exists(LogPath)) return null;
-            var text = File.ReadAllText(LogPath);
+            var text = ReadLog(LogPath);
             var frame = LastCapture(text, @"frame=\s*(\d+)");
             if (frame is null) return null;
             var dup = LastCapture(text, @"dup=\s*(\d+)") ?? "0";
@@ -154,6 +154,17 @@ public sealed class Recorder
             return $"frames={frame} dup={dup} drop={drop}" + (lost ? " capture-handle-lost" : "");
         }
         catch { return null; }
+    }
+
+    /// <summary>
+    /// The stderr drain keeps the log open for writing while ffmpeg runs, so it is opened with
+    /// write sharing rather than File.ReadAllText (which fails on the sharing violation).
+    /// </summary>
+    private static string ReadLog(string logPath)
+    {
+        using var fs = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var reader = new StreamReader(fs);
+        return reader.ReadToEnd();
     }
 
     private static string? LastCapture(string text, string pattern)
@@ -233,5 +244,9 @@ public sealed class Recorder
         {
             // Drain already swallows its own failures.
         }
+        // Nothing reads the process or its pipes after the stop, so their handles are released.
+        _process.StandardInput.Dispose();
+        _process.StandardError.Dispose();
+        _process.Dispose();
     }
 }

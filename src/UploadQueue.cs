@@ -3,25 +3,32 @@ namespace BelneLio;
 public static class UploadQueue
 {
     /// <summary>
-    /// A single permit: CurrentCount is 1 only while no upload holds the gate, so Idle turns false
-    /// as soon as one upload starts.
+    /// A single permit, so one upload holds the gate at a time.
     /// </summary>
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
+    // Uploads handed to RunAsync and not yet finished, counted from the call itself, so Idle
+    // turns false before the queued task reaches the gate.
+    private static int _pending;
+
     // True when no upload is in flight (nor queued).
-    public static bool Idle => Gate.CurrentCount > 0;
+    public static bool Idle => Volatile.Read(ref _pending) == 0;
 
     // Runs an upload, one at a time. Replay-game upload scans and matches against up to 365 days of
     // saves on disk; doing that for a full batch of replays made ReplayManager.exe take ~50% CPU and
     // pinned the disk for the whole sync. This serializes them and works through the batch in the
     // background instead, out of the way of the game and anything else the user is running.
-    public static Task RunAsync(Func<Task> work) => Task.Run(async () =>
+    public static Task RunAsync(Func<Task> work)
     {
-        await Gate.WaitAsync();
-        try { await work(); }
-        catch (Exception ex) { Logger.Log($"[upload] background upload crashed: {ex}"); }
-        finally { Gate.Release(); }
-    });
+        Interlocked.Increment(ref _pending);
+        return Task.Run(async () =>
+        {
+            await Gate.WaitAsync();
+            try { await work(); }
+            catch (Exception ex) { Logger.Log($"[upload] background upload crashed: {ex}"); }
+            finally { Gate.Release(); Interlocked.Decrement(ref _pending); }
+        });
+    }
 
     // Waits for the queue to drain, up to `limit`. Called when the game closes so the agent shuts
     // down after its uploads instead of cutting them off.

@@ -77,6 +77,8 @@ public sealed class WgcCapture : IDisposable
     private byte[] _writeBuffer;     // writer thread
     private bool _hasNewFrame;       // guarded by _frameLock
     private readonly object _frameLock = new();
+    // Held by each frame callback and by Dispose, so nothing is released mid-frame.
+    private readonly object _pumpLock = new();
     private readonly long _captureIntervalTicks;
     /// <summary>
     /// -1 means pacing has not started. The first frame sets the schedule to its own arrival time.
@@ -189,130 +191,144 @@ public sealed class WgcCapture : IDisposable
             null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null, out _device);
         if (deviceResult.Failure)
             throw new InvalidOperationException($"D3D11CreateDevice failed: 0x{deviceResult.Code:X8}");
-        _context = _device.ImmediateContext;
-        _winrtDevice = CreateWinRtDevice(_device);
-
-        _item = makeItem();
-        SizeInt32 size = _item.Size;
-
-        // A window capture includes the frame Windows draws around the window. Crop to the client
-        // area rather than recording it.
-        var (cropX, cropY, rectWidth, rectHeight) = wholeMonitor
-            ? (0, 0, size.Width, size.Height)
-            : ClientAreaOf(windowHandle, size);
-        _cropX = cropX;
-        _cropY = cropY;
-        // Rounds down to an even size, so 1921x1081 becomes 1920x1080.
-        _sourceWidth = rectWidth & ~1;
-        _sourceHeight = rectHeight & ~1;
-        if (_sourceWidth < 2 || _sourceHeight < 2)
-            throw new InvalidOperationException($"window is not capturable at {size.Width}x{size.Height}");
-
-        if (_sourceHeight > maxHeight)
+        try
         {
-            Height = maxHeight & ~1;
-            // Keeps the aspect ratio. For 2560x1440 with maxHeight 1080, Height is 1080 and Width
-            // is round(2560 × 1080 / 1440) = 1920. An odd maxHeight such as 721 gives 720.
-            Width = (int)Math.Round(_sourceWidth * (double)Height / _sourceHeight) & ~1;
-            if (Width < 2) Width = 2;
-        }
-        else
-        {
-            Width = _sourceWidth;
-            Height = _sourceHeight;
-        }
+            _context = _device.ImmediateContext;
+            _winrtDevice = CreateWinRtDevice(_device);
 
-        _scaler = Width == _sourceWidth && Height == _sourceHeight
-            ? null
-            : GpuScaler.TryCreate(_device, _sourceWidth, _sourceHeight, Width, Height);
-        // If the scaler could not be created, record at full source size and ignore maxHeight.
-        if (_scaler is null && (Width != _sourceWidth || Height != _sourceHeight))
-        {
-            Width = _sourceWidth;
-            Height = _sourceHeight;
-        }
+            _item = makeItem();
+            SizeInt32 size = _item.Size;
 
-        // Each buffer holds one packed BGRA frame. At 1920x1080 that is 8,294,400 bytes.
-        _captureBuffer = new byte[Width * Height * 4];
-        _sharedBuffer = new byte[Width * Height * 4];
-        _writeBuffer = new byte[Width * Height * 4];
+            // A window capture includes the frame Windows draws around the window. Crop to the client
+            // area rather than recording it.
+            var (cropX, cropY, rectWidth, rectHeight) = wholeMonitor
+                ? (0, 0, size.Width, size.Height)
+                : ClientAreaOf(windowHandle, size);
+            _cropX = cropX;
+            _cropY = cropY;
+            // Rounds down to an even size, so 1921x1081 becomes 1920x1080.
+            _sourceWidth = rectWidth & ~1;
+            _sourceHeight = rectHeight & ~1;
+            if (_sourceWidth < 2 || _sourceHeight < 2)
+                throw new InvalidOperationException($"window is not capturable at {size.Width}x{size.Height}");
 
-        // A ring of staging textures so that GPU copies don't stall the pipeline
-        for (int i = 0; i < _staging.Length; i++)
-        {
-            _staging[i] = _device.CreateTexture2D(new Texture2DDescription
+            if (_sourceHeight > maxHeight)
             {
-                Format = Format.B8G8R8A8_UNorm,
-                Width = (uint)Width,
-                Height = (uint)Height,
-                MipLevels = 1,
-                ArraySize = 1,
-                SampleDescription = new SampleDescription(1, 0),
-                Usage = ResourceUsage.Staging,
-                CPUAccessFlags = CpuAccessFlags.Read,
-            });
-        }
-
-        _poolSize = size;
-        // Free-threaded: FrameArrived runs on a thread pool thread, which is why frames reach the
-        // writer only through _frameLock.
-        _framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(
-            _winrtDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, numberOfBuffers: 2, size);
-        _framePool.FrameArrived += OnFrameArrived;
-
-        // A game can close without the agent hearing of it in any other way. Without this the
-        // capture keeps waiting for frames that will never come.
-        _itemClosed = (_, _) =>
-        {
-            SourceClosed = true;
-            Logger.Log("[capture] the capture source was closed — no further frames will arrive");
-        };
-        _item.Closed += _itemClosed;
-
-        _session = _framePool.CreateCaptureSession(_item);
-        _session.IsCursorCaptureEnabled = false;
-        // Borderless capture has to be requested before the border can be turned off.
-        if (ApiInformation.IsTypePresent("Windows.Graphics.Capture.GraphicsCaptureAccess"))
-        {
-            try
-            {
-                // Blocks the constructor until the user or the system answers the access request.
-                AppCapabilityAccessStatus access = GraphicsCaptureAccess
-                    .RequestAccessAsync(GraphicsCaptureAccessKind.Borderless).AsTask().GetAwaiter().GetResult();
-                Logger.Log($"[capture] borderless capture access: {access}");
+                Height = maxHeight & ~1;
+                // Keeps the aspect ratio. For 2560x1440 with maxHeight 1080, Height is 1080 and Width
+                // is round(2560 × 1080 / 1440) = 1920. An odd maxHeight such as 721 gives 720.
+                Width = (int)Math.Round(_sourceWidth * (double)Height / _sourceHeight) & ~1;
+                if (Width < 2) Width = 2;
             }
-            catch (Exception ex)
+            else
             {
-                // Never fatal: the capture then just keeps its border.
-                Logger.Log("[capture] RequestAccessAsync(Borderless) failed: " + ex.Message);
+                Width = _sourceWidth;
+                Height = _sourceHeight;
             }
-        }
 
-        if (ApiInformation.IsPropertyPresent("Windows.Graphics.Capture.GraphicsCaptureSession", "IsBorderRequired"))
+            _scaler = Width == _sourceWidth && Height == _sourceHeight
+                ? null
+                : GpuScaler.TryCreate(_device, _sourceWidth, _sourceHeight, Width, Height);
+            // If the scaler could not be created, record at full source size and ignore maxHeight.
+            if (_scaler is null && (Width != _sourceWidth || Height != _sourceHeight))
+            {
+                Width = _sourceWidth;
+                Height = _sourceHeight;
+            }
+
+            // Each buffer holds one packed BGRA frame. At 1920x1080 that is 8,294,400 bytes.
+            _captureBuffer = new byte[Width * Height * 4];
+            _sharedBuffer = new byte[Width * Height * 4];
+            _writeBuffer = new byte[Width * Height * 4];
+
+            // A ring of staging textures so that GPU copies don't stall the pipeline
+            for (int i = 0; i < _staging.Length; i++)
+            {
+                _staging[i] = _device.CreateTexture2D(new Texture2DDescription
+                {
+                    Format = Format.B8G8R8A8_UNorm,
+                    Width = (uint)Width,
+                    Height = (uint)Height,
+                    MipLevels = 1,
+                    ArraySize = 1,
+                    SampleDescription = new SampleDescription(1, 0),
+                    Usage = ResourceUsage.Staging,
+                    CPUAccessFlags = CpuAccessFlags.Read,
+                });
+            }
+
+            _poolSize = size;
+            // Free-threaded: FrameArrived runs on a thread pool thread, which is why frames reach the
+            // writer only through _frameLock.
+            _framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(
+                _winrtDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, numberOfBuffers: 2, size);
+            _framePool.FrameArrived += OnFrameArrived;
+
+            // A game can close without the agent hearing of it in any other way. Without this the
+            // capture keeps waiting for frames that will never come.
+            _itemClosed = (_, _) =>
+            {
+                SourceClosed = true;
+                Logger.Log("[capture] the capture source was closed — no further frames will arrive");
+            };
+            _item.Closed += _itemClosed;
+
+            _session = _framePool.CreateCaptureSession(_item);
+            _session.IsCursorCaptureEnabled = false;
+            // Borderless capture has to be requested before the border can be turned off.
+            if (ApiInformation.IsTypePresent("Windows.Graphics.Capture.GraphicsCaptureAccess"))
+            {
+                try
+                {
+                    // Blocks the constructor until the user or the system answers the access request.
+                    AppCapabilityAccessStatus access = GraphicsCaptureAccess
+                        .RequestAccessAsync(GraphicsCaptureAccessKind.Borderless).AsTask().GetAwaiter().GetResult();
+                    Logger.Log($"[capture] borderless capture access: {access}");
+                }
+                catch (Exception ex)
+                {
+                    // Never fatal: the capture then just keeps its border.
+                    Logger.Log("[capture] RequestAccessAsync(Borderless) failed: " + ex.Message);
+                }
+            }
+
+            if (ApiInformation.IsPropertyPresent("Windows.Graphics.Capture.GraphicsCaptureSession", "IsBorderRequired"))
+            {
+                try
+                {
+                    _session.IsBorderRequired = false;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log("[capture] could not suppress capture border: " + ex.Message);
+                }
+            }
+            else
+                Logger.Log("[capture] IsBorderRequired not supported on this Windows build — border cannot be suppressed");
+            // Started last, after cursor and border settings, so those apply from the first frame.
+            _session.StartCapture();
+
+            Logger.Log(_scaler is null
+                ? $"[capture] WGC session started for window at {Width}x{Height}"
+                : $"[capture] WGC session started for window at {_sourceWidth}x{_sourceHeight}, resized on the GPU to {Width}x{Height}");
+        }
+        catch
         {
-            try
-            {
-                _session.IsBorderRequired = false;
-            }
-            catch (Exception ex)
-            {
-                Logger.Log("[capture] could not suppress capture border: " + ex.Message);
-            }
+            // A failed construction releases whatever it had already made: nothing else holds it.
+            Dispose();
+            throw;
         }
-        else
-            Logger.Log("[capture] IsBorderRequired not supported on this Windows build — border cannot be suppressed");
-        // Started last, after cursor and border settings, so those apply from the first frame.
-        _session.StartCapture();
-
-        Logger.Log(_scaler is null
-            ? $"[capture] WGC session started for window at {Width}x{Height}"
-            : $"[capture] WGC session started for window at {_sourceWidth}x{_sourceHeight}, resized on the GPU to {Width}x{Height}");
     }
 
     private void OnFrameArrived(Direct3D11CaptureFramePool sender, object args)
     {
+        // Free-threaded callbacks run on pool threads: Dispose takes the same lock, so it waits
+        // out a frame still being copied before it releases the textures and devices.
+        lock (_pumpLock)
         try
         {
+            // A callback that arrives once the capture is stopping must not reach released objects.
+            if (_stopping) return;
             using Direct3D11CaptureFrame frame = sender.TryGetNextFrame();
             if (frame is null) return;
             // Counted before pacing, freezing and dropping, so the starvation check sees
@@ -649,15 +665,19 @@ public sealed class WgcCapture : IDisposable
 
     public void Dispose()
     {
-        // Stopped first, so no frame callback or writer uses the textures and devices disposed
-        // below.
+        // Stopped first, so no new frame callback or writer uses the textures and devices disposed
+        // below; the lock waits out a callback already running. A failed construction gets here
+        // too, so anything it never made is null.
         Stop();
-        _scaler?.Dispose();
-        foreach (ID3D11Texture2D t in _staging)
-            ((DisposeBase)t).Dispose();
-        ((IDisposable)_winrtDevice).Dispose();
-        ((DisposeBase)_context).Dispose();
-        ((DisposeBase)_device).Dispose();
+        lock (_pumpLock)
+        {
+            _scaler?.Dispose();
+            foreach (ID3D11Texture2D t in _staging)
+                ((DisposeBase)t)?.Dispose();
+            ((IDisposable)_winrtDevice)?.Dispose();
+            ((DisposeBase)_context)?.Dispose();
+            ((DisposeBase)_device).Dispose();
+        }
     }
 
     // --- Interop ---
