@@ -147,16 +147,15 @@ public static class ChampionHealthBarProbe
             // than scanned.
             while (await ReadFrameAsync(proc.StandardOutput.BaseStream, pixels))
             {
-                (double X, double Y)? g, yv;
-                (g, yv) = FindPlayerBar(pixels, width, height, previousGreen,
+                var (greenBar, yellowBar) = FindPlayerBar(pixels, width, height, previousGreen,
                     previousYellow, mask);
-                green.Add(g);
-                yellow.Add(yv);
+                green.Add(greenBar);
+                yellow.Add(yellowBar);
                 enemies.Add(FindEnemies(pixels, width, height, mask));
                 // The previous position is only replaced on a hit, so a missed frame scores the
                 // next one against the last known position rather than the screen centre.
-                if (g.HasValue) previousGreen = g.Value.X;
-                if (yv.HasValue) previousYellow = yv.Value.X;
+                if (greenBar.HasValue) previousGreen = greenBar.Value.X;
+                if (yellowBar.HasValue) previousYellow = yellowBar.Value.X;
             }
             greenSamples = green.Count(s => s is not null);
             yellowSamples = yellow.Count(s => s is not null);

@@ -244,14 +244,14 @@ public static class LcuClient
             players.Add(new FinalPlayerStats(
                 Nt(participant, "teamId") ?? 0,
                 Nt(participant, "championId") ?? 0,
-                hasWin ? (bool?)win.GetBoolean() : null,
+                hasWin ? win.GetBoolean() : null,
                 Nt(stats, "totalDamageDealtToChampions"),
                 Nt(stats, "goldEarned"),
                 Nt(stats, "visionScore"),
-                (IReadOnlyList<int>?)(items.All(id => id is null)
+                items.All(id => id is null)
                     ? null
-                    : items.Select(id => id ?? 0).ToList()),
-                (IReadOnlyList<int>)augments.Values.ToList()));
+                    : items.Select(id => id ?? 0).ToList(),
+                augments.Values.ToList()));
         }
         return players;
     }

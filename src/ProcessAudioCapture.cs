@@ -14,9 +14,8 @@ public sealed class ProcessAudioCapture : IDisposable
     // Special device string for process-loopback activation (audiopolicy.h).
     private const string VirtualAudioDeviceProcessLoopback = "VAD\\Process_Loopback";
     /// <summary>
-    /// The constants drive the requested format, the per-packet byte count and nothing else;
-    /// PadSilenceTo repeats 48000 and 4 bytes per frame literally, so a change here must be
-    /// mirrored there.
+    /// The constants drive the requested format, the per-packet byte count and the silence pad;
+    /// PadSilenceTo repeats 4 bytes per frame literally, so a change here must be mirrored there.
     /// </summary>
     private const int SampleRate = 48000;
     private const ushort Channels = 2;
@@ -138,7 +137,7 @@ public sealed class ProcessAudioCapture : IDisposable
     {
         if (!File.Exists(outputPath) || duration <= TimeSpan.Zero) return;
         // Example: 2.5 s gives floor(120000) * 4 = 480000 bytes, at 4 bytes per stereo s16 frame.
-        var target = (long)Math.Floor(duration.TotalSeconds * 48000) * 4;
+        var target = (long)Math.Floor(duration.TotalSeconds * SampleRate) * 4;
         var info = new FileInfo(outputPath);
         // Keep whole frames: pad the missing bytes, plus 4-alignment safety.
         var pad = Math.Max(target - info.Length, (4 - info.Length % 4) % 4);
@@ -146,7 +145,7 @@ public sealed class ProcessAudioCapture : IDisposable
 
         // Zeroes are written in chunks of at most 64 KiB, so long gaps never allocate a buffer of
         // the whole pad.
-        var zero = new byte[Math.Min((long)pad, 65536)];
+        var zero = new byte[Math.Min(pad, 65536)];
         using var stream = new FileStream(outputPath, FileMode.Append, FileAccess.Write, FileShare.Read);
         while (pad > 0)
         {

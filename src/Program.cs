@@ -1437,7 +1437,7 @@ internal class Program
                         {
                             // A level-up is only noticed at the next poll, so it is placed midway between
                             // the poll that last saw the old level and this one.
-                            foreach (var target in BelneLio.Highlights.AugmentLevels)
+                            foreach (var target in Highlights.AugmentLevels)
                             {
                                 if (previousLevel < target && snapshot.ActiveLevel >= target)
                                 {
@@ -1534,22 +1534,13 @@ internal class Program
             $"(the match starts {-eventTimeAtVideoStart:F1}s into it), from {live.EpochSamples} samples " +
             $"with {live.EpochSlackSec:F2}s of slack taken off; video is {durationSec}s long");
 
-        var snapshot = live.Snapshot;
-        string gameName = summoner.GameName;
-        string tagLine = summoner.TagLine;
-        var eventTimeAtVideoStartSeconds = eventTimeAtVideoStart;
-        var videoDurationSeconds = durationSec;
-        int maxClipCount = maxClips;
-        var clipLeadSeconds = leadSeconds;
-        var clipTailSeconds = tailSeconds;
-        IReadOnlyDictionary<int, DateTime>? observedLevelTimesUtc = live.LevelReachedUtc;
-        Dictionary<int, double>? levelTimes = observedLevelTimesUtc == null
+        Dictionary<int, double>? levelTimes = live.LevelReachedUtc == null
             ? null
-            : observedLevelTimesUtc.ToDictionary(kv => kv.Key,
+            : live.LevelReachedUtc.ToDictionary(kv => kv.Key,
                 kv => (kv.Value - live.EventEpochUtc).TotalSeconds);
-        var plan = BelneLio.Highlights.Plan(
-            snapshot, gameName, tagLine, eventTimeAtVideoStartSeconds,
-            videoDurationSeconds, maxClipCount, clipLeadSeconds, clipTailSeconds, levelTimes);
+        var plan = Highlights.Plan(
+            live.Snapshot, summoner.GameName, summoner.TagLine, eventTimeAtVideoStart,
+            durationSec, maxClips, leadSeconds, tailSeconds, levelTimes);
 
         if (plan.Clips.Count == 0)
         {
@@ -1558,7 +1549,7 @@ internal class Program
         }
 
         string highlightDir = Path.Combine(sessionDir, "highlight");
-        var build = await BelneLio.Highlights.BuildAsync(ffmpegBin, videoPath, highlightDir, plan.Clips, framerate);
+        var build = await Highlights.BuildAsync(ffmpegBin, videoPath, highlightDir, plan.Clips, framerate);
         if (build == null)
         {
             Log("[highlight] build failed, uploading the full video only");
@@ -1567,7 +1558,7 @@ internal class Program
 
         int totalSec = (int)Math.Round(build.Clips.Sum(c => c.DurationSeconds));
         Log($"[highlight] {build.Clips.Count} clips, {totalSec}s " +
-            $"({string.Join(", ", plan.Clips.Select(c => $"{BelneLio.Highlights.Describe(c)} {c.StartSeconds:F1}-{c.EndSeconds:F1}s"))})");
+            $"({string.Join(", ", plan.Clips.Select(c => $"{Highlights.Describe(c)} {c.StartSeconds:F1}-{c.EndSeconds:F1}s"))})");
 
         return new HighlightUpload(highlightDir, build.HlsFiles, totalSec, plan.Events, build.ClipsDir,
             build.Clips, eventTimeAtVideoStart);
@@ -1579,8 +1570,7 @@ internal class Program
         string next = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
         return File.Exists(next)
             ? next
-            : FfmpegAsset.TryExtract() ?? "ffmpeg"
-        ;
+            : FfmpegAsset.TryExtract() ?? "ffmpeg";
     }
 
     internal static void DeleteFileQuietly(string path)

@@ -106,7 +106,6 @@ public static class Uploader
         }
         IReadOnlyList<FinalPlayerStats>? finalStats =
             await LcuClient.TryGetFinalStatsAsync(riotMatchId, CancellationToken.None);
-        videoId = null;
 
         try
         {
@@ -149,7 +148,6 @@ public static class Uploader
                 return true;
             }
 
-            totalBytes = 0;
             int uploaded = await UploadFilesAsync(http, functionUrl, videoId, hlsDir, files, "full",
                 b => totalBytes += b);
             // The full video must arrive whole. A partial upload fails the game before the
@@ -217,7 +215,7 @@ public static class Uploader
                 championTrack = championTrack?.Points
                     .Where(p => p.At == Math.Floor(p.At))
                     .Select(p => new { at = (int)p.At, p.X }),
-                championPath = (object?)ChampionHealthBarProbe.EncodePath(championTrack),
+                championPath = ChampionHealthBarProbe.EncodePath(championTrack),
                 gameClockAtStart = highlight?.GameClockAtStart,
                 events = highlight?.Events.Select(e => new { e.Type, e.At, e.Multi, e.Champions }),
                 clips = clips.Count == 0
@@ -323,11 +321,8 @@ public static class Uploader
                 // body is logged first so the server's reason is kept.
                 if (!IsTransient(resp.StatusCode) || attempt >= MaxAttempts)
                 {
-                    // The status is captured before Dispose so that it can still be logged
-                    // afterwards.
-                    object status = resp.StatusCode;
                     string body = await resp.Content.ReadAsStringAsync();
-                    Logger.Log($"[upload] {what} failed: {status} {body}");
+                    Logger.Log($"[upload] {what} failed: {resp.StatusCode} {body}");
                     resp.Dispose();
                     return null;
                 }
@@ -583,9 +578,8 @@ public static class Uploader
             {
                 return true;
             }
-            object status = resp.StatusCode;
             string body = await resp.Content.ReadAsStringAsync();
-            Logger.Log($"[result] match-stats failed: {status} {body}");
+            Logger.Log($"[result] match-stats failed: {resp.StatusCode} {body}");
             // Transient statuses (5xx, 408, 429) return null so the caller can try again later.
             // Any other rejection returns false, meaning the send should not be repeated.
             return IsTransient(resp.StatusCode) ? null : false;

@@ -673,10 +673,10 @@ public sealed class WgcCapture : IDisposable
         {
             _scaler?.Dispose();
             foreach (ID3D11Texture2D t in _staging)
-                ((DisposeBase)t)?.Dispose();
-            ((IDisposable)_winrtDevice)?.Dispose();
-            ((DisposeBase)_context)?.Dispose();
-            ((DisposeBase)_device).Dispose();
+                t?.Dispose();
+            _winrtDevice?.Dispose();
+            _context?.Dispose();
+            _device.Dispose();
         }
     }
 
@@ -755,7 +755,7 @@ public sealed class WgcCapture : IDisposable
         try { dxgiDevice.SetGPUThreadPriority(-7); }
         catch (Exception ex) { Logger.Log("[capture] could not lower GPU thread priority: " + ex.Message); }
 
-        CreateDirect3D11DeviceFromDXGIDevice(((CppObject)dxgiDevice).NativePointer, out nint abi);
+        CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out nint abi);
         try
         {
             // FromAbi keeps its own reference, so the one returned by the native call is released
