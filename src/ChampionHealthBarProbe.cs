@@ -207,18 +207,18 @@ public static class ChampionHealthBarProbe
         // Only Y is checked here, so a point with Y but no X still counts as drawable. It is then
         // encoded as 255, 255 below.
         if (track is null || !track.Points.Any(p => p.Y is not null || p.Enemies is not null)) return null;
-        var rgb = new byte[track.Points.Count * 2];
+        var pathBytes = new byte[track.Points.Count * 2];
         for (int i = 0; i < track.Points.Count; i++)
         {
             ChampionTrackPoint p = track.Points[i];
             bool found = p.X is not null && p.Y is not null;
             // Each sample takes two bytes, x then y. 255 marks "not found" because Scale never
             // goes above 254.
-            rgb[i * 2] = found ? Scale(p.X!.Value) : (byte)255;
-            rgb[i * 2 + 1] = found ? Scale(p.Y!.Value) : (byte)255;
+            pathBytes[i * 2] = found ? Scale(p.X!.Value) : (byte)255;
+            pathBytes[i * 2 + 1] = found ? Scale(p.Y!.Value) : (byte)255;
         }
         if (!track.Points.Any(p => p.Enemies is not null))
-            return new { version = 2, path = Convert.ToBase64String(rgb) };
+            return new { version = 2, path = Convert.ToBase64String(pathBytes) };
 
         // Four bytes per sample: cluster centre x, centre y, then the leftmost and rightmost bar
         // centres. All four are 255 when the frame has no cluster.
@@ -234,7 +234,7 @@ public static class ChampionHealthBarProbe
         return new
         {
             version = 2,
-            path = Convert.ToBase64String(rgb),
+            path = Convert.ToBase64String(pathBytes),
             enemies = Convert.ToBase64String(boxes),
         };
     }

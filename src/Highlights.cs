@@ -46,7 +46,7 @@ public static class Highlights
         // Event times are on the game clock; subtracting the game time at video second 0 puts them
         // on the video clock, e.g. a kill at 620 s with the video starting at 600 s lands at 20 s.
         double ToFileTime(double eventClockSeconds) => eventClockSeconds - eventTimeAtVideoStart;
-        bool IsMe(string? Raw) => Highlights.IsMe(Raw, gameName, tagLine);
+        bool IsMe(string? raw) => Highlights.IsMe(raw, gameName, tagLine);
 
         // Every champion's `SummonerName` → `ChampionName`, for the kill feed. A raw name with no record just yields nothing.
         var championOf = ChampionsByName(snapshot);
@@ -205,7 +205,7 @@ public static class Highlights
         // All cuts failed, so there is no playlist to write.
         if (cuts.Count == 0) { Logger.Log("[highlight] no clip could be cut from the recording"); return null; }
 
-        string playlist = Path.Combine(cutDir, JoinedClipsName);
+        string joinedPath = Path.Combine(cutDir, JoinedClipsName);
         var uploads = new List<HighlightClipUpload>();
         var lines = new List<string>
         {
@@ -223,7 +223,7 @@ public static class Highlights
         {
             // One file, byte ranges: a client that needs whole files can concatenate the ranges
             // itself, and the server needs only this one file to serve everything.
-            using (var joined = File.Create(playlist))
+            using (var joined = File.Create(joinedPath))
             {
                 foreach (var (path, seconds, runUp, clip) in cuts)
                 {

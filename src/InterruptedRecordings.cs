@@ -47,7 +47,7 @@ public static class InterruptedRecordings
                 // names are never compared in that case: the same display names
                 // can join a later game.
                 bool different = matchKnown && !sameMatch;
-                bool sameFinding =
+                bool sameFingerprint =
                     !string.IsNullOrEmpty(progress.MatchFingerprint) &&
                     !string.IsNullOrEmpty(fingerprint) &&
                     string.Equals(
@@ -58,7 +58,7 @@ public static class InterruptedRecordings
                 // A folder is kept when the match ids agree. If either id is missing, matching
                 // fingerprints are enough. Conflicting ids always exclude it, even when the
                 // fingerprints match.
-                if (different || (!sameMatch && !sameFinding)) continue;
+                if (different || (!sameMatch && !sameFingerprint)) continue;
 
                 IReadOnlyList<string> parts = RecordingProgressFile.PartsOnDisk(path);
                 // A folder with no part files on disk has nothing to resume.
@@ -85,7 +85,7 @@ public static class InterruptedRecordings
         return null;
     }
 
-    // Stable ended-game finding: one normalized team and name label per player
+    // Stable ended-game fingerprint: one normalized team and name label per player
     // plus game mode. No champion, gold, minute, or death value participates in it.
     public static string? Fingerprint(string? gameMode, LiveGameSnapshot? snapshot)
     {

@@ -228,26 +228,26 @@ public static class LcuClient
             foreach (var prop in stats.EnumerateObject())
                 if (prop.Name.StartsWith("playerAugment", StringComparison.Ordinal)
                     && int.TryParse(prop.Name.AsSpan("playerAugment".Length), out var slot)
-                    && Nt(prop.Value) is int augment
+                    && NullableInt(prop.Value) is int augment
                     && augment > 0)
                     augments[slot] = augment;
 
             // There are always seven slots, item0 to item6, so positions stay fixed even when some
             // are empty.
             var items = Enumerable.Range(0, 7)
-                .Select(slot => Nt(stats, $"item{slot}"))
+                .Select(slot => NullableInt(stats, $"item{slot}"))
                 .ToList();
 
             var hasWin = stats.TryGetProperty("win", out var win)
                 && win.ValueKind is JsonValueKind.True or JsonValueKind.False;
 
             players.Add(new FinalPlayerStats(
-                Nt(participant, "teamId") ?? 0,
-                Nt(participant, "championId") ?? 0,
+                NullableInt(participant, "teamId") ?? 0,
+                NullableInt(participant, "championId") ?? 0,
                 hasWin ? win.GetBoolean() : null,
-                Nt(stats, "totalDamageDealtToChampions"),
-                Nt(stats, "goldEarned"),
-                Nt(stats, "visionScore"),
+                NullableInt(stats, "totalDamageDealtToChampions"),
+                NullableInt(stats, "goldEarned"),
+                NullableInt(stats, "visionScore"),
                 items.All(id => id is null)
                     ? null
                     : items.Select(id => id ?? 0).ToList(),
@@ -362,7 +362,7 @@ public static class LcuClient
 
     // Reads an integer by property name off an element — or the element
     // itself when name is null — null rather than a guess on anything else.
-    internal static int? Nt(JsonElement value, string? name = null) =>
+    internal static int? NullableInt(JsonElement value, string? name = null) =>
         name is not null && !value.TryGetProperty(name, out value) ? null
         : value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var v) ? v
         : null;

@@ -37,12 +37,12 @@ public static class LiveClientData
             var doc = await Http.GetFromJsonAsync<JsonElement>(
                 "https://127.0.0.1:2999/liveclientdata/allgamedata");
 
-            // A missing gameData or gameMode yields "UNKNOWN"; gameStats is then default, so the
+            // A missing gameData or gameMode yields "UNKNOWN"; gameData is then default, so the
             // next check on ValueKind keeps gameTime from being read off it.
-            var mode = doc.TryGetProperty("gameData", out var gameStats) &&
-                       gameStats.TryGetProperty("gameMode", out var m) ? m.GetString() ?? "UNKNOWN" : "UNKNOWN";
-            var time = gameStats.ValueKind == JsonValueKind.Object &&
-                       gameStats.TryGetProperty("gameTime", out var gt) && gt.TryGetDouble(out var g)
+            var mode = doc.TryGetProperty("gameData", out var gameData) &&
+                       gameData.TryGetProperty("gameMode", out var m) ? m.GetString() ?? "UNKNOWN" : "UNKNOWN";
+            var time = gameData.ValueKind == JsonValueKind.Object &&
+                       gameData.TryGetProperty("gameTime", out var gt) && gt.TryGetDouble(out var g)
                 ? g : 0.0;
 
             var players = new List<LivePlayer>();

@@ -66,8 +66,8 @@ public static class PostProcessingQueue
     {
         // A zero or negative limit returns without waiting; with a limit the loop checks every 250
         // ms, so it may end up to one check late.
-        var lease = DateTime.UtcNow + limit;
-        while (!Idle && DateTime.UtcNow < lease)
+        var deadline = DateTime.UtcNow + limit;
+        while (!Idle && DateTime.UtcNow < deadline)
             await Task.Delay(250);
     }
 }

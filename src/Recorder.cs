@@ -61,7 +61,6 @@ public sealed class Recorder
         // formats.
         if (source.FfmpegFormat != "lavfi")
         {
-            // lavfi sources carry their rate in the filter; every other input takes -framerate.
             psi.ArgumentList.Add("-framerate");
             psi.ArgumentList.Add(framerate.ToString());
         }

@@ -123,9 +123,9 @@ public sealed class TrayApplicationContext : ApplicationContext
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AutoStartValueName);
         // Created first so the shell always has a folder to open even before any log exists.
         Directory.CreateDirectory(dir);
-        var roaming = Packaged.RedirectedLocalAppData;
-        if (roaming is not null && File.Exists(Path.Combine(roaming, AutoStartValueName, "agent.log")))
-            dir = Path.Combine(roaming, AutoStartValueName);
+        var redirected = Packaged.RedirectedLocalAppData;
+        if (redirected is not null && File.Exists(Path.Combine(redirected, AutoStartValueName, "agent.log")))
+            dir = Path.Combine(redirected, AutoStartValueName);
         Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
     }
 

@@ -1,4 +1,4 @@
-// Windows Graphics Capture replacement for the ddagrab + ffmpeg chain in RecorderSetup/ScreenRecorder.
+// Windows Graphics Capture replacement for the ddagrab + ffmpeg chain in Recorder.
 //
 // ddagrab is DXGI Desktop Duplication captured from the desktop, with the window sitting on top. Every
 // overlay program — MSI Afterburner/RTSS, NVIDIA's overlay, AMD Adrenalin's — draws through the same
